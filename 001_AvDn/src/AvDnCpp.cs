@@ -442,6 +442,13 @@ namespace AvDn {
 		return ret;
     }
 
+    public unsafe int DecodeVideo(AvDnFrame f, AvDnPacket p, out int frameFinished) {
+		int ret, got;
+		ret = Module1.avcodec_decode_video(pCodecCtx, f.GetNativePtr(), &got, p.GetData(), p.Size);
+		frameFinished = got;
+		return ret;
+    }
+
     public unsafe int EncodeAudio(IntPtr buf_ptr, int size, IntPtr samples) {
 		int ret;
 		short *pSamples = (short *)samples;
@@ -541,6 +548,20 @@ namespace AvDn {
       need_to_free = true;
     }
 
+    // constructor opens a media file; CloseInputFile frees the context
+    public unsafe AvDnFormatContext(string filename) {
+      AVFormatContext *ctx;
+      int ret;
+      IntPtr filename_ptr = Marshal.StringToHGlobalAnsi(filename);
+      sbyte *filename_cstr = (sbyte *)filename_ptr.ToPointer();
+      ret = Module1.av_open_input_file(&ctx, filename_cstr, null, 0, null);
+      Marshal.FreeHGlobal(filename_ptr);
+      if (ret != 0)
+        throw new Exception("Couldn't open file " + filename);
+      pFormatCtx = ctx;
+      need_to_free = false;
+    }
+
     public unsafe IntPtr GetPtr() {
       IntPtr ret;
       IntPtr ptr = new IntPtr(pFormatCtx);
@@ -620,6 +641,14 @@ namespace AvDn {
 	ret = (int)pFormatCtx->nb_streams;
 	return ret;
       }
+    }
+
+    public unsafe int GetCodecTypeForStream(int i) {
+      return pFormatCtx->streams[i]->codec->codec_type;
+    }
+
+    public unsafe AvDnCodecContext GetCodecContextForStream(int i) {
+      return new AvDnCodecContext(pFormatCtx->streams[i]->codec);
     }
 
     public unsafe void CloseInputFile() {

@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using System.Drawing.Imaging;
 using AvDn;
+using Av = AvDn.FfmpegConstants;
 using System.Runtime.InteropServices;
 using System.Drawing;
 
@@ -161,8 +162,8 @@ public class CsAvcodecSample
         {
             int x, y;
             int wordsInLine = width * 3;
-            // bitmap rows must be aligned to four bytes
-            int stride = (wordsInLine + 3) & ~3;
+            // bitmap rows take four bytes a pixel: libgdiplus misreads a 24-bit bitmap over our memory
+            int stride = width * 4;
             System.IntPtr ptr;
             byte* pFrame = (byte*)frame.GetData0();
 
@@ -184,13 +185,14 @@ public class CsAvcodecSample
                     *(pnewmem++) = *(pFrame + y * wordsInLine + x + 2);
                     *(pnewmem++) = *(pFrame + y * wordsInLine + x + 1);
                     *(pnewmem++) = *(pFrame + y * wordsInLine + x);
+                    pnewmem++;
                 }
             }
 
             // The Bitmap reads pixels straight from ptr, so ptr has to stay allocated until Save
             // has finished writing the file.
             Bitmap b = new Bitmap(width, height, stride,
-            PixelFormat.Format24bppRgb, ptr);
+            PixelFormat.Format32bppRgb, ptr);
 
             // filenames are of form tmp_1.jpg
             b.Save("tmp_" + idx.ToString() + ".jpg", ImageFormat.Jpeg);

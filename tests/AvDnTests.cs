@@ -119,6 +119,7 @@ public unsafe class AvDnTests
         foreach (IntPtr block in new[] { buf, samples, rgbBuffer, yuvBuffer })
             Marshal.FreeHGlobal(block);
         oc.Dispose();
+        oc.Dispose(); // a second Dispose must not free the context again
         return videoPts;
     }
 
@@ -161,8 +162,9 @@ public unsafe class AvDnTests
         byte* middle = (byte*)rgb.GetData0() + (H / 2 * W + W / 2) * 3;
         AssertColour(Colours[0], middle[0], middle[1], middle[2]);
 
-        // the packet holds a payload that ReadFrame gave: freeing it twice must be safe
+        // the packet holds a payload that ReadFrame gave: freeing it twice, and disposing it twice, must be safe
         pkt.Free();
+        pkt.Dispose();
         pkt.Dispose();
         c.Close();
         ic.CloseInputFile();

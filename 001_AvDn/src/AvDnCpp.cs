@@ -245,9 +245,13 @@ namespace AvDn {
     unsafe void _Dispose_() {
       // The payload is released first and the packet struct afterwards, because av_free_packet
       // reads the struct that delete frees. Calling Free before Dispose releases the payload twice
-      // unless av_free_packet clears the data pointer.
-      Module1.av_free_packet(this.pPacket);
-      Module1.delete((void *)this.pPacket);
+      // unless av_free_packet clears the data pointer. The pointer is set to null so that a second
+      // Dispose frees nothing.
+      if (pPacket != null) {
+        Module1.av_free_packet(this.pPacket);
+        Module1.delete((void *)this.pPacket);
+      }
+      this.pPacket = null;
     }
 
     public unsafe AVPacket* GetNativePtr() {
@@ -573,9 +577,10 @@ namespace AvDn {
     unsafe void _Dispose_() {
       // Only a context allocated by the parameterless constructor is freed here. Contexts wrapped
       // from an IntPtr belong to the caller, and CloseInputFile is the path for contexts opened by
-      // the native library.
+      // the native library. need_to_free is cleared so that a second Dispose frees nothing.
       if (need_to_free)
 	Module1.av_free((void *)this.pFormatCtx);
+      need_to_free = false;
     }
 	
     public unsafe void SetOutputFormat(AvDnOutputFormat fmt) {

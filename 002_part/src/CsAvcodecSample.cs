@@ -158,17 +158,16 @@ public class CsAvcodecSample
     /// </summary>
     unsafe void SaveFrame(AvDnFrame frame, int width, int height, int idx)
     {
+        System.IntPtr ptr = System.IntPtr.Zero;
         try
         {
             int x, y;
             int wordsInLine = width * 3;
             // bitmap rows take four bytes a pixel: libgdiplus misreads a 24-bit bitmap over our memory
             int stride = width * 4;
-            System.IntPtr ptr;
             byte* pFrame = (byte*)frame.GetData0();
 
-            // Any exception thrown before FreeHGlobal is caught below and printed, and then this
-            // block is never freed.
+            // Any exception is caught below and printed; the finally block frees this block.
             ptr = Marshal.AllocHGlobal(stride * height);
 
             byte* pnewmem = (byte*)ptr;
@@ -191,17 +190,21 @@ public class CsAvcodecSample
 
             // The Bitmap reads pixels straight from ptr, so ptr has to stay allocated until Save
             // has finished writing the file.
-            Bitmap b = new Bitmap(width, height, stride,
-            PixelFormat.Format32bppRgb, ptr);
-
-            // filenames are of form tmp_1.jpg
-            b.Save("tmp_" + idx.ToString() + ".jpg", ImageFormat.Jpeg);
-            Marshal.FreeHGlobal(ptr);
+            using (Bitmap b = new Bitmap(width, height, stride,
+            PixelFormat.Format32bppRgb, ptr))
+            {
+                // filenames are of form tmp_1.jpg
+                b.Save("tmp_" + idx.ToString() + ".jpg", ImageFormat.Jpeg);
+            }
 
         }
         catch (System.Exception e)
         {
             System.Console.WriteLine(e.Message);
+        }
+        finally
+        {
+            Marshal.FreeHGlobal(ptr);
         }
 
 

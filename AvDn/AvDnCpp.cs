@@ -152,7 +152,7 @@ namespace AvDn {
       // The pointer is set to null after freeing so that a second Dispose skips av_free. Other
       // accessors still dereference it, so the frame must not be used after Dispose.
       if (pFrame != null)
-        Module1.av_free((void *)this.pFrame);
+        Module1.av_free(this.pFrame);
       this.pFrame = null;
 	}
 
@@ -249,7 +249,7 @@ namespace AvDn {
       // Dispose frees nothing.
       if (pPacket != null) {
         Module1.av_free_packet(this.pPacket);
-        Module1.delete((void *)this.pPacket);
+        Module1.delete(this.pPacket);
       }
       this.pPacket = null;
     }
@@ -579,7 +579,7 @@ namespace AvDn {
       // from an IntPtr belong to the caller, and CloseInputFile is the path for contexts opened by
       // the native library. need_to_free is cleared so that a second Dispose frees nothing.
       if (need_to_free)
-	Module1.av_free((void *)this.pFormatCtx);
+	Module1.av_free(this.pFormatCtx);
       need_to_free = false;
     }
 	

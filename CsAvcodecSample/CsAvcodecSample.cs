@@ -103,7 +103,7 @@ public class CsAvcodecSample
 
         // The frameRGB picture planes point into this unmanaged block, so it must outlive every
         // Convert call and is freed only after the read loop ends.
-        buffer = Marshal.AllocHGlobal(numBytes); ;
+        buffer = Marshal.AllocHGlobal(numBytes);
 
         // Assign appropriate parts of buffer to image planes in pFrameRGB
         // Note that pFrameRGB is an AVFrame, but AVFrame is a superset

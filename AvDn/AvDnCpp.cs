@@ -118,10 +118,7 @@ namespace AvDn {
     }
 
     public unsafe IntPtr GetPtr() {
-      IntPtr ret;
-      IntPtr ptr = new IntPtr(pByteIOCtx);
-      ret = ptr;
-      return ret;
+      return new IntPtr(pByteIOCtx);
     }
   }
 
@@ -162,10 +159,7 @@ namespace AvDn {
     }
 
     public unsafe IntPtr GetPtr() {
-      IntPtr ret;
-      IntPtr ptr = new IntPtr(pFrame);
-      ret = ptr;
-      return ret;
+      return new IntPtr(pFrame);
     }
 
     public unsafe int GetLinesize0() {
@@ -260,8 +254,7 @@ namespace AvDn {
 
     public unsafe int StreamIndex {
       get {
-		int ret = pPacket->stream_index;
-		return ret;
+		return pPacket->stream_index;
       }
       set {
 		pPacket->stream_index = value;
@@ -281,8 +274,7 @@ namespace AvDn {
 
     public unsafe int Size {
       get {
-		int ret = pPacket->size;
-		return ret;
+		return pPacket->size;
       }
       set {
 		pPacket->size = value;
@@ -314,10 +306,7 @@ namespace AvDn {
     }
 
     public unsafe IntPtr GetPtr() {
-      IntPtr ret;
-      IntPtr ptr = new IntPtr(pCodecCtx);
-      ret = ptr;
-      return ret;
+      return new IntPtr(pCodecCtx);
     }
 
     public unsafe int BitRate {
@@ -328,8 +317,7 @@ namespace AvDn {
 
     public unsafe int Width {
       get {
-	    int ret = pCodecCtx->width;
-	    return ret;
+	    return pCodecCtx->width;
       }
       set {
 		pCodecCtx->width = value;
@@ -338,8 +326,7 @@ namespace AvDn {
 
     public unsafe int Height {
       get {
-	    int ret = pCodecCtx->height;
-	    return ret;
+	    return pCodecCtx->height;
       }
       set {
 		pCodecCtx->height = value;
@@ -353,8 +340,7 @@ namespace AvDn {
 
     public unsafe int GopSize {
       get {
-		int ret = pCodecCtx->gop_size;
-		return ret;
+		return pCodecCtx->gop_size;
       }
       set {
 		pCodecCtx->gop_size = value;
@@ -363,8 +349,7 @@ namespace AvDn {
 
     public unsafe int PixFmt {
       get {
-		int ret = pCodecCtx->pix_fmt;
-		return ret;
+		return pCodecCtx->pix_fmt;
       }
       set {
 		pCodecCtx->pix_fmt = value;
@@ -373,8 +358,7 @@ namespace AvDn {
 
     public unsafe int MbDecision {
       get {
-		int ret = pCodecCtx->mb_decision;
-		return ret;
+		return pCodecCtx->mb_decision;
       }
       set {
 		pCodecCtx->mb_decision = value;
@@ -383,8 +367,7 @@ namespace AvDn {
 
     public unsafe int CodecId {
       get {
-		int ret = pCodecCtx->codec_id;
-		return ret;
+		return pCodecCtx->codec_id;
       }
       set {
 		pCodecCtx->codec_id = value;
@@ -393,8 +376,7 @@ namespace AvDn {
 
     public unsafe int SampleRate {
       get {
-		int ret = pCodecCtx->sample_rate;
-		return ret;
+		return pCodecCtx->sample_rate;
       }
       set {
 		pCodecCtx->sample_rate = value;
@@ -403,8 +385,7 @@ namespace AvDn {
 
     public unsafe int Channels {
       get {
-		int ret = pCodecCtx->channels;
-		return ret;
+		return pCodecCtx->channels;
       }
       set {
 		pCodecCtx->channels = value;
@@ -502,9 +483,7 @@ namespace AvDn {
     
     public unsafe long PtsVal {
       get {
-		long ret;
-		ret = pStream->pts.val;
-		return ret;
+		return pStream->pts.val;
       }
       set {
 		pStream->pts.val = value;
@@ -513,9 +492,7 @@ namespace AvDn {
     
     public unsafe long TimeBaseNum {
       get {
-		long ret;
-		ret = pStream->time_base.num;
-		return ret;
+		return pStream->time_base.num;
       }
       set {
 		// The time base is stored as a native int, so values outside the int range are truncated
@@ -526,9 +503,7 @@ namespace AvDn {
 
     public unsafe long TimeBaseDen {
       get {
-		long ret;
-		ret = pStream->time_base.den;
-		return ret;
+		return pStream->time_base.den;
       }
       set {
 		pStream->time_base.den = (int)value;
@@ -567,10 +542,7 @@ namespace AvDn {
     }
 
     public unsafe IntPtr GetPtr() {
-      IntPtr ret;
-      IntPtr ptr = new IntPtr(pFormatCtx);
-      ret = ptr;
-      return ret;
+      return new IntPtr(pFormatCtx);
     }
 
     // native resources
@@ -641,10 +613,8 @@ namespace AvDn {
 
     public unsafe int NbStreams {
       get {
-	int ret;
 	// nb_streams is unsigned natively. Realistic stream counts fit in an int after the cast.
-	ret = (int)pFormatCtx->nb_streams;
-	return ret;
+	return (int)pFormatCtx->nb_streams;
       }
     }
 

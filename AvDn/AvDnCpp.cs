@@ -195,11 +195,11 @@ namespace AvDn {
     }
 
     public unsafe void FillPicStruct(IntPtr ptr, int fmt, int w, int h) {
-		byte *pic1 = (byte *)ptr;
+		byte *picture = (byte *)ptr;
 		// The frame is cast to AVPicture, which relies on AVFrame starting with the same data and
 		// linesize fields. The buffer at ptr must hold at least PictureGetSize(fmt, w, h) bytes
 		// and must outlive the frame, because only pointers into it are stored.
-		Module1.avpicture_fill((AVPicture *)this.pFrame, pic1, fmt, w, h);
+		Module1.avpicture_fill((AVPicture *)this.pFrame, picture, fmt, w, h);
     }
 
     public unsafe void Convert(int dst_fmt, AvDnFrame src, int src_fmt, int w, int h) {
@@ -556,8 +556,8 @@ namespace AvDn {
     }
 	
     public unsafe void SetOutputFormat(AvDnOutputFormat fmt) {
-      AVOutputFormat *plOutputFmt = fmt.GetNativePtr();
-      pFormatCtx->oformat = plOutputFmt;
+      AVOutputFormat *pOutputFmt = fmt.GetNativePtr();
+      pFormatCtx->oformat = pOutputFmt;
     }
 
     public unsafe int SetParameters(IntPtr ptr) {

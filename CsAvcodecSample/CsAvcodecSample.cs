@@ -162,7 +162,7 @@ public class CsAvcodecSample
         try
         {
             int x, y;
-            int wordsInLine = width * 3;
+            int bytesInLine = width * 3;
             // bitmap rows take four bytes a pixel: libgdiplus misreads a 24-bit bitmap over our memory
             int stride = width * 4;
             byte* pFrame = (byte*)frame.GetData0();
@@ -178,12 +178,12 @@ public class CsAvcodecSample
                 pnewmem = (byte*)ptr + y * stride;
                 // Each RGB24 row in the source buffer is packed at exactly width * 3 bytes, while
                 // the destination row is padded to stride, so the two are indexed separately.
-                for (x = 0; x < wordsInLine; x += 3)
+                for (x = 0; x < bytesInLine; x += 3)
                 {
                     // bitmaps are stored in BGR form instead of RGB, so we need to swap r and b
-                    *(pnewmem++) = *(pFrame + y * wordsInLine + x + 2);
-                    *(pnewmem++) = *(pFrame + y * wordsInLine + x + 1);
-                    *(pnewmem++) = *(pFrame + y * wordsInLine + x);
+                    *(pnewmem++) = *(pFrame + y * bytesInLine + x + 2);
+                    *(pnewmem++) = *(pFrame + y * bytesInLine + x + 1);
+                    *(pnewmem++) = *(pFrame + y * bytesInLine + x);
                     pnewmem++;
                 }
             }
